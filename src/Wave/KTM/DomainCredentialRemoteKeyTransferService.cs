@@ -104,9 +104,9 @@ namespace Wave.KTM
 		public int DownloadMP (string mpID, string signerCertificate, string certifyInfo, string signature, string parentPubKey, string xorEncryptionKey, out string mpXML)
 		{
 			mpXML=null;
-			// Every argument must be valid Base64; null or bad input throws before any request is
-			// sent.
-			return (int)Download (mpID, System.Convert.FromBase64String(signerCertificate), System.Convert.FromBase64String(certifyInfo), System.Convert.FromBase64String(signature), System.Convert.FromBase64String(parentPubKey),System.Convert.FromBase64String(xorEncryptionKey), out mpXML);
+			// Every argument but the XOR key, which may be null, must be valid Base64; null or bad
+			// input throws before any request is sent.
+			return (int)Download (mpID, System.Convert.FromBase64String(signerCertificate), System.Convert.FromBase64String(certifyInfo), System.Convert.FromBase64String(signature), System.Convert.FromBase64String(parentPubKey),xorEncryptionKey==null?null:System.Convert.FromBase64String(xorEncryptionKey), out mpXML);
 		}
 		/// <summary>
 		/// Signer certificate, certify info and signature are sent as null in this reduced

@@ -33,7 +33,7 @@ namespace Wave.KTM
 
 					keyloc=locAcc.KeyLocation.ToString();
 
-					string kpath=keyloc.Replace("file:///","");
+					string kpath=locAcc.KeyLocation.LocalPath;
 					kpath=kpath.Replace("file:","");
 					kpath=kpath.Replace("/","\\");
 

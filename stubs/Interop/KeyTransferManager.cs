@@ -106,7 +106,8 @@ namespace KeyTransferManager
 			XmlTextWriter w = new XmlTextWriter(text);
 			w.WriteStartElement("packageList");
 			w.WriteElementString("version", "1");
-			foreach (StoredPackage p in Load().Packages.GetRange(0, Math.Min(recCount, Load().Packages.Count)))
+			List<StoredPackage> packages = Load().Packages;
+			foreach (StoredPackage p in packages.GetRange(0, Math.Min(recCount, packages.Count)))
 			{
 				MigrationPackageReader r = new MigrationPackageReader(new XmlTextReader(new StringReader(p.Xml)), false);
 				r.Read();

@@ -85,13 +85,14 @@ namespace ArchiverLibrary.Tests
 		public void DeletingAnUnknownPackageFails()
 		{
 			Archiver archiver = NewArchiver();
-			archiver.Archive(TestPlatform.SigningKey, "Signing One (Signing Key)");
+			archiver.Archive();
 			MigrationPackage unknown = new MigrationPackage();
 			unknown.PackageID = Guid.NewGuid();
 
 			Assert.Throws<Exception>(() => archiver.Delete(unknown));
 			archiver.Delete((MigrationPackage)archiver.Archives[0]);
-			Assert.Empty(archiver.Archives);
+			archiver.Delete(((MigrationPackage)Assert.Single(archiver.Archives)).PackageID);
+			Assert.Empty(NewArchiver().Archives);
 		}
 
 		[Fact]

@@ -18,11 +18,15 @@ namespace Wave.Utilities
 			FormBorderStyle = FormBorderStyle.FixedDialog;
 			ControlBox = false;
 			StartPosition = FormStartPosition.CenterScreen;
-			Width = 320;
-			Height = 80;
+			ClientSize = new System.Drawing.Size(320, 60);
 			ProgressBar bar = new ProgressBar();
 			bar.Style = ProgressBarStyle.Marquee;
-			bar.Dock = DockStyle.Fill;
+			bar.Dock = DockStyle.Bottom;
+			Label label = new Label();
+			label.Text = Text + "...";
+			label.Dock = DockStyle.Fill;
+			label.TextAlign = System.Drawing.ContentAlignment.MiddleCenter;
+			Controls.Add(label);
 			Controls.Add(bar);
 		}
 

@@ -99,13 +99,16 @@ namespace CAPICOM
 			X509FindType type = findType == CAPICOM_CERTIFICATE_FIND_TYPE.CAPICOM_CERTIFICATE_FIND_SHA1_HASH ?
 				X509FindType.FindByThumbprint : X509FindType.FindByIssuerName;
 			X509Certificate2Collection found = certs.Find(type, criteria, false);
-			foreach (X509Certificate2 c in new X509Certificate2Collection(found))
+			if (validOnly)
 			{
-				X509Chain chain = new X509Chain();
-				chain.ChainPolicy.RevocationMode = X509RevocationMode.NoCheck;
-				if (validOnly && !chain.Build(c))
+				foreach (X509Certificate2 c in new X509Certificate2Collection(found))
 				{
-					found.Remove(c);
+					X509Chain chain = new X509Chain();
+					chain.ChainPolicy.RevocationMode = X509RevocationMode.NoCheck;
+					if (!chain.Build(c))
+					{
+						found.Remove(c);
+					}
 				}
 			}
 			return new Certificates(found);

@@ -228,9 +228,13 @@ namespace MigrationManager
 		}
 	}
 
+	/// <summary>
+	/// The platform's keys as they were when the collection was made; Remove changes the store.
+	/// </summary>
 	internal class TrustedKeyCollection : ITrustedKeyCollection
 	{
 		private static object platformLock = new object();
+		private PlatformStore store = PlatformStore.Load();
 
 		public void Lock()
 		{
@@ -244,12 +248,12 @@ namespace MigrationManager
 
 		public ITrustedKeyEnum Enum()
 		{
-			return new Enumerator<CTrustedKeyClass>(PlatformStore.Load().Keys);
+			return new Enumerator<CTrustedKeyClass>(store.Keys);
 		}
 
 		public int Count
 		{
-			get { return PlatformStore.Load().Keys.Count; }
+			get { return store.Keys.Count; }
 		}
 
 		/// <summary>
@@ -257,27 +261,29 @@ namespace MigrationManager
 		/// </summary>
 		public CTrustedKey Find(string uuid)
 		{
-			return PlatformStore.Load().Find(uuid);
+			return store.Find(uuid);
 		}
 
 		public void Remove(CTrustedKey key)
 		{
-			PlatformStore store = PlatformStore.Load();
-			store.Keys.Remove(store.Find(key.UUID));
-			store.Save();
+			PlatformStore current = PlatformStore.Load();
+			current.Keys.Remove(current.Find(key.UUID));
+			current.Save();
 		}
 	}
 
 	internal class MigrationTicketCollection : IMigrationTicketCollection
 	{
+		private List<CMigrationTicketClass> tickets = PlatformStore.Load().Tickets;
+
 		public IMigrationTicketEnum Enum()
 		{
-			return new Enumerator<CMigrationTicketClass>(PlatformStore.Load().Tickets);
+			return new Enumerator<CMigrationTicketClass>(tickets);
 		}
 
 		public int Count
 		{
-			get { return PlatformStore.Load().Tickets.Count; }
+			get { return tickets.Count; }
 		}
 	}
 
@@ -351,7 +357,7 @@ namespace MigrationManager
 			{
 				throw new COMException("No migration ticket was set", ErrorNoMigrationTicket);
 			}
-			CTrustedKeyClass k = PlatformStore.Load().Find(key.UUID);
+			CTrustedKeyClass k = (CTrustedKeyClass)key;
 			StringWriter text = new StringWriter();
 			MigrationPackageWriter writer = new MigrationPackageWriter(new XmlTextWriter(text));
 			writer.Description = description;

@@ -1,7 +1,8 @@
 // Stand-in for the KeyTransferManager COM type library (the local key archive), which these
 // machines can't have. An archive is an XML file holding the archive's public RSA modulus, the
 // packages uploaded to it (id, upload time, size, package XML) and, unless it was created with a
-// separate restoration key file, the private restoration key that downloads need.
+// separate restoration key file, the private restoration key that downloads need. A key file
+// that is itself a key archive gives that archive's restoration key.
 using System;
 using System.Collections.Generic;
 using System.IO;
@@ -146,6 +147,11 @@ namespace KeyTransferManager
 				try
 				{
 					key = File.ReadAllText(LocalPath(KEYURI));
+					// A key archive named as the key file is one that holds its own restoration key.
+					if (serializer.CanDeserialize(new XmlTextReader(new StringReader(key))))
+					{
+						key = ((KeyArchive)serializer.Deserialize(new StringReader(key))).RestorationKey;
+					}
 				}
 				catch (IOException)
 				{

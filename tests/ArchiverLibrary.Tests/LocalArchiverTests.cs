@@ -1,6 +1,7 @@
 using System;
 using System.IO;
 using System.Linq;
+using System.Xml.Linq;
 using KeyTransferManager;
 using MigrationPackageGenerator;
 using Wave.KTM;
@@ -88,6 +89,20 @@ namespace ArchiverLibrary.Tests
 		}
 
 		[Fact]
+		public void AnAccountWhoseKeyLocationIsTheArchiveItselfRestores()
+		{
+			// This is how accounts.xml gives back an account made without a separate key file.
+			LocalAccount made = NewAccount("archive", false);
+			Archiver archiver = new Archiver(new LocalAccount(made.Location, made.Location, made.PubKey));
+			archiver.Archive();
+			platform.Lose(TestPlatform.SigningKey);
+
+			archiver.Restore();
+
+			Assert.NotNull(platform.FindKey(TestPlatform.SigningKey));
+		}
+
+		[Fact]
 		public void NonInteractiveRestoreOverwritesAnExistingKey()
 		{
 			Archiver archiver = new Archiver(NewAccount("archive", false));
@@ -154,6 +169,10 @@ namespace ArchiverLibrary.Tests
 
 			Assert.Empty(archiver.Archives);
 			Assert.Equal(accounts.Default.Location.ToString(), archiver.uri);
+
+			platform.Change(s => s.Elements("ticket").Where(t => (string)t.Attribute("publicKey") != accounts.Default.PubKey).Remove());
+			archiver.Archive();
+			Assert.Equal(new[] { TestPlatform.SigningKey, TestPlatform.StorageKey }, Archived(archiver));
 		}
 	}
 }

@@ -346,6 +346,7 @@ namespace Wave.KTM
             // also records the service public key.
             service = factory.CreateService( account );
             
+            this.account   = account;
             service_pubkey = account.PubKey;
             service_uri    = account.Location.ToString();
            

@@ -12,12 +12,13 @@ namespace MigrationPackageGenerator
 	{
 		private XmlReader xreader;
 		private string Description;
+		private string Version;
 		public MigrationPackageMessageReader(XmlReader reader) : base()
 		{
 			this.xreader=reader;
 		}
 		/// <summary>
-		/// Errors are shown in a message box and not rethrown, so callers get a partial collection.
+		/// Errors are shown in a message box and rethrown.
 		/// </summary>
 		public void Read()
 		{
@@ -33,8 +34,7 @@ namespace MigrationPackageGenerator
 							Description = xreader.ReadElementString("description");
 							break;
 						case "version":
-							// The version text overwrites the Description field.
-							Description = xreader.ReadElementString("version");
+							Version = xreader.ReadElementString("version");
 							break;
 						case "package":
 							{
@@ -63,6 +63,7 @@ namespace MigrationPackageGenerator
 			catch (Exception ex)
 			{
 				MessageBox.Show(ex.Message);
+				throw;
 			}
 		}
 	}

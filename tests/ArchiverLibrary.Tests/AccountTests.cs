@@ -1,6 +1,7 @@
 using System;
 using System.IO;
 using System.Linq;
+using System.Net;
 using Wave.KTM;
 using Xunit;
 
@@ -21,13 +22,17 @@ namespace ArchiverLibrary.Tests
 			AccountCollection accounts = new AccountCollection();
 			accounts.Add(new LocalAccount(new Uri(Path.Combine(platform.Dir, "a.xml")), new Uri(Path.Combine(platform.Dir, "a.key")), "PUBKEY"));
 			accounts.Add(new DomainCredentialsRemoteAccount(new Uri("http://127.0.0.1:9/ktm/"), TestPlatform.OtherCert, "user", "domain", "secret"));
+			accounts.Add(new LocalAccount());
+			accounts.Add(new DomainCredentialsRemoteAccount(new Uri("http://127.0.0.1:9/ktm/"), TestPlatform.OtherCert));
 			accounts.Default = accounts[1];
 
 			accounts.Serialize();
 			AccountCollection loaded = AccountCollectionCreator.Create();
 
 			Assert.DoesNotContain("secret", File.ReadAllText(Path.Combine(TestPlatform.AppData, "accounts.xml")));
-			Assert.Equal(2, loaded.Count);
+			Assert.Equal(4, loaded.Count);
+			Assert.Null(loaded[2].Location);
+			Assert.Same(CredentialCache.DefaultCredentials, ((DomainCredentialsRemoteAccount)loaded[3]).Credentials);
 			LocalAccount local = (LocalAccount)loaded[0];
 			Assert.Equal(accounts[0].Location, local.Location);
 			Assert.Equal(Path.Combine(platform.Dir, "a.key"), local.KeyLocation.LocalPath);

@@ -126,6 +126,38 @@ namespace ArchiverLibrary.Tests
 
 			Assert.Equal(new[] { TestPlatform.SigningKey, TestPlatform.StorageKey }, Archived(archiver));
 			Assert.NotNull(platform.FindKey(TestPlatform.SigningKey));
+
+			// Nothing is left to archive: the archived keys are still restored.
+			platform.Lose(TestPlatform.StorageKey);
+			archiver.Synchronize();
+			Assert.NotNull(platform.FindKey(TestPlatform.StorageKey));
+		}
+
+		[Fact]
+		public void AnArchivedKeyIsArchivedAgainWhenItGainedACertificate()
+		{
+			Archiver archiver = new Archiver(NewAccount("archive", false));
+			archiver.Archive();
+
+			platform.Change(s => s.Elements("key").First(k => (string)k.Attribute("uuid") == TestPlatform.SigningKey)
+				.SetAttributeValue("certificate", Convert.ToBase64String(TestPlatform.OtherCert.RawData)));
+			archiver.Archive();
+
+			Assert.Equal(new[] { TestPlatform.SigningKey, TestPlatform.StorageKey }, Archived(archiver));
+			MigrationPackage signing = archiver.Archives.Cast<MigrationPackage>().First(m => m.MigratingKey.UUID == new Guid(TestPlatform.SigningKey));
+			Assert.Equal(TestPlatform.OtherCert.GetCertHash(), Assert.Single(signing.GetCertHashes()));
+		}
+
+		[Fact]
+		public void AFailedQueryGivesItsStatusAndAnEmptyList()
+		{
+			LocalAccount account = NewAccount("archive", false);
+			Service service = new ServiceFactory().CreateService(account);
+			File.WriteAllText(account.Location.LocalPath, "not an archive");
+
+			MigrationPackageCollection list;
+			Assert.Equal(-1, service.QueryMPList(100, out list));
+			Assert.Empty(list);
 		}
 
 		[Fact]

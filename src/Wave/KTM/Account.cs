@@ -256,7 +256,9 @@ namespace Wave.KTM
             string nm = null;
 			try
 			{
-                location = new Uri(info.GetString("location"));
+                string loc = info.GetString("location");
+                if (loc != "")
+                    location = new Uri(loc);
                 ticket = info.GetString("ticket");
                 selected = info.GetBoolean("selected");
                 name = info.GetString("name");
@@ -389,7 +391,9 @@ namespace Wave.KTM
 
         protected LocalAccount(SerializationInfo info, StreamingContext context) : base (info, context)
 		{
-            keyfile = new Uri(info.GetString("keyfile"));
+            string key = info.GetString("keyfile");
+            if (key != "")
+                keyfile = new Uri(key);
 		}
 
         public LocalAccount(Uri archive, Uri key, string pub)
@@ -451,7 +455,10 @@ namespace Wave.KTM
                     if (location != null)
                         description.Add(r.GetString("resstrArchiveFile"), location.ToString());
                     else
+                    {
+                        description = null;
                         return null;
+                    }
 
                     if (keyfile != null)
                         description.Add(r.GetString("resstrRestoreKeyFile"), keyfile.ToString());
@@ -586,6 +593,8 @@ namespace Wave.KTM
                 else
                     password = null;
             }
+            // Not in the file: the constructor's rule gives it back.
+            defaultCredentials = username == null || domain == null || password == null;
         }
 
         public DomainCredentialsRemoteAccount(Uri url, X509Certificate cert)

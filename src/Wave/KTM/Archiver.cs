@@ -355,7 +355,11 @@ namespace Wave.KTM
 
         public void Delete( System.Guid id )
         {
-            service.DeleteMP( id.ToString() );
+            if( service.DeleteMP( id.ToString() ) < 0 )
+            {
+                throw new Exception( "Delete operation failed" );
+            }
+            this.UpdateRemoteKeyList();
         }
         public void Delete( MigrationPackage m )
         {
@@ -478,7 +482,8 @@ namespace Wave.KTM
                 this.sHandler.SetStatus( str );
 
                 this.UpdateLocalKeyList();
-                this.UploadKeys( this.localKeys, this.remoteKeys );
+                if( !this.UploadKeys( this.localKeys, this.remoteKeys ) )
+                    throw new Exception( this.LocRM.GetString("resstrNoKeysToArchive") );
                 this.UpdateRemoteKeyList();
             }
         }
@@ -638,8 +643,7 @@ namespace Wave.KTM
                         int result = this.service.UploadMP( blob );
                         
                         // A positive result from UploadMP is treated as a user cancel and a
-                        // negative one as a failure; only zero counts as success. The catch blocks
-                        // below rewrap ArchiveCancelledException as a plain Exception.
+                        // negative one as a failure; only zero counts as success.
                         if( result > 0 )
                             throw new ArchiveCancelledException();
                         else if( result < 0 )
@@ -655,6 +659,10 @@ namespace Wave.KTM
                         string message = this.LocRM.GetString("resstrErrArchiveKey");
                         message       += new Error(e).ToString();
                         throw new Exception( message );
+                    }
+                    catch( ArchiveCancelledException )
+                    {
+                        throw;
                     }
                     catch( Exception e ) 
                     {
@@ -811,12 +819,11 @@ namespace Wave.KTM
                 }
             }
 
-            // An empty upload set is reported as an exception, not as a false return. This means
-            // Archive() and Synchronize() throw whenever everything is already archived, and
-            // Synchronize then never reaches RestoreKeys.
+            // An empty upload set is a false return: Archive() reports it as an exception, and
+            // Synchronize goes on to RestoreKeys.
             if( toBeUploaded.Count == 0 )
             {
-                throw new Exception( this.LocRM.GetString("resstrNoKeysToArchive") );
+                return false;
             }
 
             MigrationManager.IMigrationTicketCollection tickets = mm.GetMigrationTicketCollection();
@@ -855,8 +862,8 @@ namespace Wave.KTM
             bool found = false;
             
             // Before anything is uploaded, each pending key's friendly name and generated label
-            // are compared with every archived package. One match stops the whole batch with a
-            // duplicate-entry error, even if the other keys are new.
+            // are compared with every archived package of another key. One match stops the whole
+            // batch with a duplicate-entry error, even if the other keys are new.
             foreach( string uuidString in toBeUploaded )
             {
                 foreach( MigrationPackage m in this.archives )
@@ -869,7 +876,8 @@ namespace Wave.KTM
                     // A package matches only when both the friendly name and the full label from
                     // MakeLabel agree. A key whose usage changed would therefore get a different
                     // label and not count as a duplicate.
-                    if( ( key.FriendlyName == kd.FriendlyName) && (label == kd.Description) )
+                    if( ( key.FriendlyName == kd.FriendlyName) && (label == kd.Description) &&
+                        string.Compare( uuidString, kd.UUID.ToString(), true ) != 0 )
                     {
                         found = true;
                         break;

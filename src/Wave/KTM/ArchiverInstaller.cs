@@ -30,6 +30,7 @@ namespace Wave.KTM
 		public override void Uninstall(IDictionary savedState)
 		{
 			base.Uninstall (savedState);
+			new RegistrationServices().UnregisterAssembly(GetType().Assembly);
 		}
 	}
 }

@@ -48,8 +48,8 @@ namespace Wave.KTM
 		}
 
 		/// <summary>
-		/// recCound is ignored; a fixed 100 is requested. If the query fails, listXML is null and
-		/// the StringReader throws.
+		/// recCound is ignored; a fixed 100 is requested. If the query fails, an empty collection
+		/// comes back with the status.
 		/// </summary>
 		public int QueryMPList(int recCound, out MigrationPackageGenerator.MigrationPackageCollection collection)
 		{
@@ -57,6 +57,7 @@ namespace Wave.KTM
 			string listXML;
 
 			success=this.QueryMPList(100,out listXML);
+			if(success!=0){collection=new MigrationPackageGenerator.MigrationPackageCollection();return success;}
 		
 			StringReader str = new StringReader(listXML);
 			XmlTextReader xreader=new XmlTextReader(str);

@@ -59,15 +59,14 @@ namespace Wave.KTM
 				return c;
 
 			Stream stream = null;
-			IFormatter serializer = null;
+			SoapFormatter serializer = null;
 
 			string file = Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData) + "\\accounts.xml";
 
 			try
 			{
 				serializer = new SoapFormatter();
-				SoapFormatter sf = serializer as SoapFormatter;
-				sf.AssemblyFormat = System.Runtime.Serialization.Formatters.FormatterAssemblyStyle.Simple;
+				serializer.AssemblyFormat = System.Runtime.Serialization.Formatters.FormatterAssemblyStyle.Simple;
 
 				stream = new FileStream(file, FileMode.Open, FileAccess.Read, FileShare.None);
 
@@ -199,15 +198,14 @@ namespace Wave.KTM
 
 		public void Serialize()
 		{
-            IFormatter serializer = new SoapFormatter();
+            SoapFormatter serializer = new SoapFormatter();
             try
             {
                 string file = Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData) + "\\accounts.xml";
 
                 Stream stream = new FileStream(file, FileMode.Create, FileAccess.Write, FileShare.None);
 
-                SoapFormatter sf = serializer as SoapFormatter;
-                sf.AssemblyFormat = System.Runtime.Serialization.Formatters.FormatterAssemblyStyle.Simple;
+                serializer.AssemblyFormat = System.Runtime.Serialization.Formatters.FormatterAssemblyStyle.Simple;
 
                 serializer.Serialize(stream, this);
 
@@ -324,10 +322,9 @@ namespace Wave.KTM
 			{
 				pubkey = value;
                 MigrationManager.CManager mgr = MigrationManagerFactory.GetManager();
-                MigrationManager.IManager _mgr = mgr as MigrationManager.IManager;
-                _mgr.OwnerPassword = null;
+                mgr.OwnerPassword = null;
 
-                MigrationManager.IMigrationTicketCollection c = _mgr.GetMigrationTicketCollection();
+                MigrationManager.IMigrationTicketCollection c = mgr.GetMigrationTicketCollection();
                 MigrationManager.IMigrationTicketEnum ticket_enum = c.Enum();
                 bool found = false;
 
@@ -342,13 +339,13 @@ namespace Wave.KTM
                 {
 				    if (location != null)
 				    {
-                	    _mgr.OwnerPassword = null;
-					    _mgr.SetMigrationKeyWithURL((MigrationManager.MIGRATION_KEY_TYPE) 2, pubkey, location.ToString());
+                	    mgr.OwnerPassword = null;
+					    mgr.SetMigrationKeyWithURL((MigrationManager.MIGRATION_KEY_TYPE) 2, pubkey, location.ToString());
 				    }
 				    else
 				    {
-                        _mgr.OwnerPassword = null;
-                        _mgr.SetMigrationKeyWithURL((MigrationManager.MIGRATION_KEY_TYPE) 2, pubkey, "");
+                        mgr.OwnerPassword = null;
+                        mgr.SetMigrationKeyWithURL((MigrationManager.MIGRATION_KEY_TYPE) 2, pubkey, "");
 				    }
                 }
             }
@@ -598,7 +595,7 @@ namespace Wave.KTM
         }
 
         public DomainCredentialsRemoteAccount(Uri url, X509Certificate cert)
-            : this(url, cert, null, null, (string)null)        
+            : this(url, cert, null, null, null)        
         {
             defaultCredentials = true;
         }

@@ -737,7 +737,6 @@ namespace Wave.KTM
         {
             string outval = export.FriendlyName + " (";
             
-            string str2;
             switch(export.KeyUsage)
             {
                 case MigrationManager.TK_KEY_USAGE.TK_KEY_USAGE_ENCRYPT:
@@ -754,8 +753,7 @@ namespace Wave.KTM
                 
                 // Combined usage is written as "<binding>/<signing> <key>)".
                 case MigrationManager.TK_KEY_USAGE.TK_KEY_USAGE_SIMPLE_SIG_AND_ENCRYPT:
-                    str2 = this.LocRM.GetString("resstrBinding") + "/" + this.LocRM.GetString("resstrSigning") + " " + this.LocRM.GetString("resstrKey") + ")";
-                    outval += str2;
+                    outval += this.LocRM.GetString("resstrBinding") + "/" + this.LocRM.GetString("resstrSigning") + " " + this.LocRM.GetString("resstrKey") + ")";
                     break;
                 
                 case MigrationManager.TK_KEY_USAGE.TK_KEY_USAGE_EPHEMERAL:
@@ -993,7 +991,7 @@ namespace Wave.KTM
                 throw( new Exception( this.LocRM.GetString("resstrNoIdCred") ) );
             }
 
-            certsB    = (CAPICOM.Certificates)callStoreB.Certificates;
+            certsB    = callStoreB.Certificates;
             // Only user certificates whose issuer name matches this string are accepted. The final
             // true argument asks CAPICOM to return only valid certificates.
             filteredB = certsB.Find(CAPICOM.CAPICOM_CERTIFICATE_FIND_TYPE.CAPICOM_CERTIFICATE_FIND_ISSUER_NAME, "ArbiTrust Enterprise CA", true);

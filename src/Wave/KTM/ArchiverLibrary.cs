@@ -140,7 +140,7 @@ namespace Wave.KTM {
 				// the generic code -6.
 				if(e.Message.CompareTo("") != 0)
 				{
-                    throw(new COMException(e.Message.ToString(),ERROR_RESTORING_KEYS)); 
+                    throw(new COMException(e.Message,ERROR_RESTORING_KEYS)); 
 				}
 				else
 				{
@@ -222,7 +222,7 @@ namespace Wave.KTM {
 				ProgressBarForm.CloseForm();
 				if(e.Message.CompareTo("") != 0)
 				{
-					throw(new COMException(e.Message.ToString(),ERROR_ARCHIVING_KEYS)); 
+					throw(new COMException(e.Message,ERROR_ARCHIVING_KEYS)); 
 				}
 				else
 				{

@@ -48,11 +48,9 @@ namespace Wave.KTM
 								{
 									try
 									{
-										int n=0;
 										byte[] bhash=certhash.hashValue;
-										n=bhash.Length;
 										// Empty hashes are not recorded.
-										if(n>0) 
+										if(bhash.Length>0) 
 											mp.AddCertHash(bhash);
 									}
 									catch{}
@@ -128,11 +126,7 @@ namespace Wave.KTM
 		/// </summary>
 		int Service.DeleteMP (string mplist)
 		{
-			string[] ids;
-			string[] l1 = new string[1];
-			l1[0]=mplist;
-			ids=l1;
-			return (int)Delete(ids);
+			return (int)Delete(new string[] {mplist});
 		}
 		public string uri
 		{

@@ -172,7 +172,6 @@ namespace Wave.KTM
 				strRetVal=resx.GetString("resstrBadIndex") + comment;
 				break;
 			case -2147220221: 
-				resx.GetString("resstrBadParameter");
 				strRetVal=resx.GetString("resstrBadParameter") + comment;
 				break;
 			case -2147220195: 

@@ -549,7 +549,7 @@ namespace Wave.KTM
 				CAPICOM.CAPICOM_STORE_OPEN_MODE.CAPICOM_STORE_OPEN_READ_ONLY);
 
 			CAPICOM.Certificates certs;
-			certs = st.Certificates as CAPICOM.Certificates;
+			certs = st.Certificates;
 			// The lookup matches the SHA-1 thumbprint in the local machine store, opened
 			// read-only.
 			certs = certs.Find(CAPICOM.CAPICOM_CERTIFICATE_FIND_TYPE.CAPICOM_CERTIFICATE_FIND_SHA1_HASH ,
@@ -578,8 +578,6 @@ namespace Wave.KTM
 				assembly);
 
 			AppSettingsManager am = AppSettingsManager.GetManager();
-			string cname = am.GetValue("Server.CommonName");
-			string bkup  = am.GetValue("App.BackupRoot");
 			string thumb = am.GetValue("Client.CertThumb");
 			string issuer = am.GetValue("Client.CertIssuer");
 			string certStore = am.GetValue("Client.CertStore");
@@ -604,7 +602,7 @@ namespace Wave.KTM
 			CAPICOM.Certificates certs;
 			
 
-			certs = st.Certificates as CAPICOM.Certificates;
+			certs = st.Certificates;
 
 			// Without an issuer filter every certificate in the store is a candidate, which often
 			// leads to the selection dialog.

@@ -47,9 +47,9 @@ namespace MigrationPackageGenerator
 									// Parses the fragment as element content with a fresh
 									// namespace manager; the outer namespace declarations are not
 									// carried over.
-									XmlTextReader xr4 = new XmlTextReader (sub,XmlNodeType.Element,ctx);
-									xr4.XmlResolver = null;
-									MigrationPackageReader r = new MigrationPackageReader(xr4);
+									XmlTextReader entryReader = new XmlTextReader (sub,XmlNodeType.Element,ctx);
+									entryReader.XmlResolver = null;
+									MigrationPackageReader r = new MigrationPackageReader(entryReader);
 									r.Read();
 									base.List.Add(r);
 							}

@@ -48,15 +48,15 @@ namespace Wave.KTM
         /// <summary>
         /// Contains the AccountCollection if it has been created.
         /// </summary>
-		private static AccountCollection c = null;
+		private static AccountCollection accounts = null;
         /// <summary>
         /// Creates the AccountCollection if needed, otherwise returns the static AccountCollection instance.
         /// </summary>
         /// <returns></returns>
 		public static AccountCollection Create()
 		{
-			if (c != null)
-				return c;
+			if (accounts != null)
+				return accounts;
 
 			Stream stream = null;
 			SoapFormatter serializer = null;
@@ -70,7 +70,7 @@ namespace Wave.KTM
 
 				stream = new FileStream(file, FileMode.Open, FileAccess.Read, FileShare.None);
 
-				c = (AccountCollection)serializer.Deserialize(stream);
+				accounts = (AccountCollection)serializer.Deserialize(stream);
 				
 				stream.Close();
 			}
@@ -82,7 +82,7 @@ namespace Wave.KTM
 
                 Debug.WriteLine(e.Message);
 
-				c = new AccountCollection();				
+				accounts = new AccountCollection();				
 			}
 			catch (Exception e)
 			{
@@ -97,7 +97,7 @@ namespace Wave.KTM
 				{
 					stream = new FileStream(file, FileMode.Open, FileAccess.Read, FileShare.None);
 					
-					c = (AccountCollection)serializer.Deserialize(stream);
+					accounts = (AccountCollection)serializer.Deserialize(stream);
 
 					stream.Close();
 				}
@@ -108,11 +108,11 @@ namespace Wave.KTM
 
                     Debug.WriteLine(f.Message);
 
-					c = new AccountCollection();
+					accounts = new AccountCollection();
 				}
 			}
 
-			return c;
+			return accounts;
 		}
 
         /// <summary>

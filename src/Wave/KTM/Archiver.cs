@@ -21,7 +21,7 @@ using MigrationPackageGenerator;
 namespace Wave.KTM
 {
     /// <summary>
-    /// The acrchive was cancelled.
+    /// The archive was cancelled.
     /// </summary>
     public class ArchiveCancelledException : Exception
     {
@@ -602,7 +602,7 @@ namespace Wave.KTM
                     MigrationManager.IMigrationTicketCollection tickets = this.mm.GetMigrationTicketCollection();
                     MigrationManager.IMigrationTicketEnum te = tickets.Enum();
 
-                    bool b = false;
+                    bool ticketSet = false;
                     
                     for( int i=0; i<tickets.Count; i++ )
                     {
@@ -613,12 +613,12 @@ namespace Wave.KTM
                         if( this.account.PubKey.Equals( pubKey ) )
                         {
                             this.mm.SetMigrationTicket( ticket );
-                            b = true;
+                            ticketSet = true;
                             break;
                         }
                     }
 
-                    if( b == false )
+                    if( ticketSet == false )
                     {
                         // We have no meaningful migration tickets
                         throw new Exception( this.LocRM.GetString("resstrNoMigTicket") );
@@ -630,8 +630,6 @@ namespace Wave.KTM
                         this.sHandler.SetStatus( str );
                         
                         MigrationManager.CTrustedKey k = keys.Find( uuid );
-                        // The 0 passed as the last argument of ExportMigrationPackage2 is kept
-                        // exactly as shown.
                         MigrationManager.IMigrationPackage p = this.mm.ExportMigrationPackage2(k, label, 0 );
                         string blob = p.XmlBlob;
                         int blobLength = blob.Length;
@@ -827,7 +825,7 @@ namespace Wave.KTM
             MigrationManager.IMigrationTicketCollection tickets = mm.GetMigrationTicketCollection();
             MigrationManager.IMigrationTicketEnum te = tickets.Enum();
             
-            bool b = false;
+            bool ticketSet = false;
             
             // The first ticket whose public key equals the account's public key becomes the active
             // migration ticket. Exports made after this are bound to it.
@@ -840,12 +838,12 @@ namespace Wave.KTM
                 if( this.account.PubKey.Equals( pubKey ) )
                 {
                     this.mm.SetMigrationTicket( ticket );
-                    b = true;
+                    ticketSet = true;
                     break;
                 }
             }
 
-            if( b == false )
+            if( ticketSet == false )
             {
                 // We have no meaningful migration tickets
                 throw new Exception( this.LocRM.GetString("resstrNoMigTicket") );

@@ -48,10 +48,10 @@ namespace Wave.KTM
 		}
 
 		/// <summary>
-		/// recCound is ignored; a fixed 100 is requested. If the query fails, an empty collection
+		/// recCount is ignored; a fixed 100 is requested. If the query fails, an empty collection
 		/// comes back with the status.
 		/// </summary>
-		public int QueryMPList(int recCound, out MigrationPackageGenerator.MigrationPackageCollection collection)
+		public int QueryMPList(int recCount, out MigrationPackageGenerator.MigrationPackageCollection collection)
 		{
 			int success;
 			string listXML;

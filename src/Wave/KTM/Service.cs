@@ -29,7 +29,7 @@ namespace Wave.KTM
 
 		int DeleteMP(string mplist);
 		
-		int QueryMPList(int recCound, out MigrationPackageGenerator.MigrationPackageCollection collection);
+		int QueryMPList(int recCount, out MigrationPackageGenerator.MigrationPackageCollection collection);
 		string uri
 		{
 			get;

@@ -147,9 +147,9 @@ namespace Wave.KTM
 		{
 			// Linear scan over the eight user-editable codes; a code absent from UserSettings is
 			// treated as not user-editable.
-			foreach(TypeCode m_code in UserSettings)
+			foreach(TypeCode userCode in UserSettings)
 			{
-				if (code == m_code)
+				if (code == userCode)
 				{
 					return true;
 				}
@@ -167,18 +167,18 @@ namespace Wave.KTM
 		{
 			Boolean b;
 			BooleanSetting curr;
-			bool temp;
+			bool overridden;
 
-			// temp comes back true only when a non-null value came from a source other than the
+			// overridden comes back true only when a non-null value came from a source other than the
 			// user's own settings. A missing value falls back to the default, which is not marked
 			// as overridden.
-			b = (bool) GetValue(t, System.TypeCode.Boolean, out temp); //Sets b to the value of the key.
+			b = (bool) GetValue(t, System.TypeCode.Boolean, out overridden); //Sets b to the value of the key.
 
 			if (includeOverriddenFlag) 
 			{
 				// Passing the overridden flag lets the display mark the setting as locked by
 				// policy.
-				curr = new BooleanSetting(t, b, s, temp);
+				curr = new BooleanSetting(t, b, s, overridden);
 			} 
 			else 
 			{
@@ -316,8 +316,7 @@ namespace Wave.KTM
 
 		private static string LookupKey(TypeCode type) 
 		{
-			// Any code without a case here, such as APP_USEIDENITYKEY's neighbours left unlisted,
-			// returns null.
+			// Any code without a case here returns null.
 			string key = null;
 			switch(type) {
 				
@@ -622,8 +621,8 @@ namespace Wave.KTM
 					LocRM.GetString("resstrSelectCertToConnectToKTM"), false);
 				foreach(CAPICOM.Certificate cert in selected) 
 				{
-					string guid = cert.Thumbprint;
-					am.AddValue("Client.CertThumb", guid);
+					string thumbprint = cert.Thumbprint;
+					am.AddValue("Client.CertThumb", thumbprint);
 					am.Save();
 					return new X509Certificate(
 						Convert.FromBase64String(cert.Export(
@@ -635,10 +634,10 @@ namespace Wave.KTM
 			else if (certs.Count == 1) 
 			{
 				CAPICOM.Certificate cert = certs[1] as CAPICOM.Certificate;
-				string guid = cert.Thumbprint;
+				string thumbprint = cert.Thumbprint;
 				// A single match is saved as the remembered client certificate without asking the
 				// user.
-				am.AddValue("Client.CertThumb", guid);
+				am.AddValue("Client.CertThumb", thumbprint);
 				am.Save();
 				return new X509Certificate(
 					Convert.FromBase64String(cert.Export(

@@ -589,8 +589,6 @@ namespace Wave.KTM
 
             keys = this.mm.GetTrustedKeyCollection();
 
-            MigrationManager.ITrustedKeyEnum    ek = keys.Enum();
-
             MigrationManager.ITrustedKey export = keys.Find( uuid );
 
             if( export.IsMigratable ) 
@@ -776,8 +774,6 @@ namespace Wave.KTM
             MigrationManager.ITrustedKeyCollection    keys;
 
             keys = mm.GetTrustedKeyCollection();
-
-            MigrationManager.ITrustedKeyEnum    ek = keys.Enum();
 
             ArrayList toBeUploaded = new ArrayList();
 
@@ -1261,8 +1257,6 @@ namespace Wave.KTM
 
         private bool RestoreKeys( ArrayList remote, ArrayList local)
         {
-            ArrayList restored = new ArrayList();
-            CaseInsensitiveComparer compare = new CaseInsensitiveComparer();
             int ok=0;
             int bad=0;
             int exists=0;

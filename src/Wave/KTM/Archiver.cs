@@ -355,15 +355,7 @@ namespace Wave.KTM
 
         public void Delete( System.Guid id )
         {
-            if( service.DeleteMP( id.ToString() ) < 0 )
-            {
-                throw new Exception( "Delete operation failed" );
-            }
-            this.UpdateRemoteKeyList();
-        }
-        public void Delete( MigrationPackage m )
-        {
-            int result = service.DeleteMP( m.PackageID.ToString() );
+            int result = service.DeleteMP( id.ToString() );
 
             // Negative results are failures. On success the cached remote list and archives are
             // rebuilt.
@@ -376,6 +368,10 @@ namespace Wave.KTM
                 string err = "Delete operation failed";
                 throw new Exception( err );
             }
+        }
+        public void Delete( MigrationPackage m )
+        {
+            this.Delete( m.PackageID );
         }
 
         public bool IsNeeded()

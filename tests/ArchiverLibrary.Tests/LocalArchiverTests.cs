@@ -107,7 +107,7 @@ namespace ArchiverLibrary.Tests
 		{
 			Archiver archiver = new Archiver(NewAccount("archive", false));
 			archiver.Archive();
-			platform.Change(s => s.Elements("key").First(k => (string)k.Attribute("uuid") == TestPlatform.SigningKey).SetAttributeValue("name", "Changed"));
+			platform.ChangeKey(TestPlatform.SigningKey, k => k.SetAttributeValue("name", "Changed"));
 
 			archiver.Restore();
 
@@ -139,8 +139,7 @@ namespace ArchiverLibrary.Tests
 			Archiver archiver = new Archiver(NewAccount("archive", false));
 			archiver.Archive();
 
-			platform.Change(s => s.Elements("key").First(k => (string)k.Attribute("uuid") == TestPlatform.SigningKey)
-				.SetAttributeValue("certificate", Convert.ToBase64String(TestPlatform.OtherCert.RawData)));
+			platform.ChangeKey(TestPlatform.SigningKey, k => k.SetAttributeValue("certificate", Convert.ToBase64String(TestPlatform.OtherCert.RawData)));
 			archiver.Archive();
 
 			Assert.Equal(new[] { TestPlatform.SigningKey, TestPlatform.StorageKey }, Archived(archiver));

@@ -71,8 +71,7 @@ namespace ArchiverLibrary.Tests
 			archiver.Archive();
 			Assert.Throws<Exception>(() => archiver.Archive());
 
-			platform.Change(s => s.Elements("key").First(k => (string)k.Attribute("uuid") == TestPlatform.SigningKey)
-				.SetAttributeValue("certificate", Convert.ToBase64String(TestPlatform.OtherCert.RawData)));
+			platform.ChangeKey(TestPlatform.SigningKey, k => k.SetAttributeValue("certificate", Convert.ToBase64String(TestPlatform.OtherCert.RawData)));
 			archiver.Archive();
 
 			Assert.Equal(2, archiver.Archives.Count);

@@ -85,6 +85,11 @@ namespace ArchiverLibrary.Tests
 			store.Save(StorePath);
 		}
 
+		public void ChangeKey(string uuid, Action<XElement> change)
+		{
+			Change(s => change(s.Elements("key").First(k => (string)k.Attribute("uuid") == uuid)));
+		}
+
 		public void Lose(params string[] uuids)
 		{
 			Change(s => s.Elements("key").Where(k => uuids.Contains((string)k.Attribute("uuid"))).Remove());
